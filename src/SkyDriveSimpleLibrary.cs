@@ -95,6 +95,15 @@ public class PassportConnection
     }
 
     /// <summary>
+    /// Gets or sets the URL of the Passport nexus, which is asked where the login server is. This defaults to https://nexus.passport.com/rdr/pprdr.asp - only change this if you're signing in against another Passport service.
+    /// </summary>
+    public string NexusUrl
+    {
+        get;
+        set;
+    }
+
+    /// <summary>
     /// Creates a new instance of PassportConnection, without starting any connection, or actually doing any operation
     /// </summary>
     public PassportConnection(string userName, string password)
@@ -106,6 +115,7 @@ public class PassportConnection
         _PassportLocation = null;
         // This default User-Agent is applied to every request unless it is changed.
         this.UserAgent = "Microsoft-WebDAV-MiniRedir/6.1.7600";
+        this.NexusUrl = "https://nexus.passport.com/rdr/pprdr.asp";
     }
 
     /// <summary>
@@ -290,7 +300,7 @@ public class PassportConnection
     /// <returns></returns>
     private string GetPassportLoginUrl()
     {
-        var req = CreateRequest(new InternalWebRequest("GET", "https://nexus.passport.com/rdr/pprdr.asp"));
+        var req = CreateRequest(new InternalWebRequest("GET", NexusUrl));
 
         var resp = SendRequest(req);
         var kvs = resp.Headers["PassportURLs"];
