@@ -309,7 +309,7 @@ public class PassportConnection
             throw new PassportException(PassportException.Reason.Protocol, "Expected header PassportURLs in GetPassportLoginUrl");
 
         Dictionary<string, string> hdrs = PassportConnection.ParseHeaderParams(kvs);
-        string dalogin = hdrs["DALogin"];
+        hdrs.TryGetValue("DALogin", out string dalogin);
 
         if (string.IsNullOrEmpty(dalogin))
             throw new PassportException(PassportException.Reason.Protocol, "Expected parameter DALogin in header PassportURLs in GetPassportLoginUrl");
@@ -357,7 +357,7 @@ public class PassportConnection
         // The scheme word before the first space is dropped before parsing. If there is no space,
         // the whole value is parsed.
         var info = PassportConnection.ParseHeaderParams(StringHelpers.After(ainfo, ' '));
-        string status = info["da-status"];
+        info.TryGetValue("da-status", out string status);
 
         if (string.IsNullOrEmpty(status))
             throw new PassportException(PassportException.Reason.Protocol, "Expected parameter da-status in header Authentication-Info in GetPassportToken");
@@ -367,7 +367,7 @@ public class PassportConnection
         if (status != "success")
             throw new PassportException(PassportException.Reason.Authentication, "Authentication did not succeed in GetPassportToken: " + status);
 
-        string fromPP = info["from-PP"];
+        info.TryGetValue("from-PP", out string fromPP);
         if (string.IsNullOrEmpty(fromPP))
             throw new PassportException(PassportException.Reason.Protocol, "Expected parameter from-PP in header Authentication-Info in GetPassportToken");
 

@@ -77,8 +77,11 @@ public class PassportConnectionTests : IDisposable
 
     [Theory]
     [InlineData(null, null, PassportException.Reason.Protocol)]
+    [InlineData("DARealm=Passport.Net,DAReg=x", null, PassportException.Reason.Protocol)]
     [InlineData("DALogin={login}", null, PassportException.Reason.Protocol)]
+    [InlineData("DALogin={login}", "Passport1.4 from-PP=x", PassportException.Reason.Protocol)]
     [InlineData("DALogin={login}", "Passport1.4 da-status=failed", PassportException.Reason.Authentication)]
+    [InlineData("DALogin={login}", "Passport1.4 da-status=success", PassportException.Reason.Protocol)]
     public void UnexpectedSignInAnswersArePassportExceptions(string passportUrls, string authenticationInfo, PassportException.Reason why)
     {
         // A nexus at /nexus that sends passportUrls ({login} standing for its own /login) as the
