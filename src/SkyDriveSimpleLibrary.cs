@@ -241,8 +241,7 @@ public class PassportConnection
                 // specification before retrying with the token.
                 req = CreateRequest(reqSpec);
                 // For a token "t=abc" this yields "Passport1.4 from-PP=t=abc".
-                string pp = string.Format("Passport1.4 from-PP={0}", passportToken);
-                req.Headers.Add("Authorization", pp);
+                req.Headers.Add("Authorization", string.Format("Passport1.4 from-PP={0}", passportToken));
 
                 resp = (HttpWebResponse)(req.GetResponse());
             }
@@ -255,8 +254,7 @@ public class PassportConnection
 
             // Invalid servers can return invalid responses - make sure we return the response they sent back to us, since it might have information.
             StreamReader reader = new StreamReader(ex.Response.GetResponseStream(), true);
-            string d = reader.ReadToEnd();
-            Trace.WriteLine(d);
+            Trace.WriteLine(reader.ReadToEnd());
             reader.Close();
 
             // The error response is returned as a normal result, so callers must check StatusCode
@@ -268,8 +266,7 @@ public class PassportConnection
     [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.Net.HttpWebRequest.GetResponse")]
     private HttpWebResponse SendRequest(HttpWebRequest req)
     {
-        var resp = (HttpWebResponse)req.GetResponse();
-        return resp;
+        return (HttpWebResponse)req.GetResponse();
     }
 
     /// <summary>
