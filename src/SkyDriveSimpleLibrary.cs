@@ -193,9 +193,9 @@ public class PassportConnection
         req.UserAgent = UserAgent;
         // "translate: f" is sent on every request alongside any caller headers.
         req.Headers.Add("translate", "f");
-        foreach (var hdr in spec.Headers)
+        foreach (string hdr in spec.Headers)
         {
-            req.Headers.Add((string)hdr, spec.Headers[(string)hdr]);
+            req.Headers.Add(hdr, spec.Headers[hdr]);
         }
 
         if (spec.ContentType != null)
@@ -243,7 +243,7 @@ public class PassportConnection
                 // For a token "t=abc" this yields "Passport1.4 from-PP=t=abc".
                 req.Headers.Add("Authorization", string.Format("Passport1.4 from-PP={0}", passportToken));
 
-                resp = (HttpWebResponse)(req.GetResponse());
+                resp = (HttpWebResponse)req.GetResponse();
             }
 
             return resp;
