@@ -305,7 +305,7 @@ public class PassportConnection
         if (string.IsNullOrEmpty(kvs))
             throw new PassportException(PassportException.Reason.Protocol, "Expected header PassportURLs in GetPassportLoginUrl");
 
-        Dictionary<string, string> hdrs = PassportConnection.ParseHeaderParams(kvs);
+        Dictionary<string, string> hdrs = ParseHeaderParams(kvs);
         hdrs.TryGetValue("DALogin", out string dalogin);
 
         if (string.IsNullOrEmpty(dalogin))
@@ -353,7 +353,7 @@ public class PassportConnection
 
         // The scheme word before the first space is dropped before parsing. If there is no space,
         // the whole value is parsed.
-        var info = PassportConnection.ParseHeaderParams(StringHelpers.After(ainfo, ' '));
+        var info = ParseHeaderParams(StringHelpers.After(ainfo, ' '));
         info.TryGetValue("da-status", out string status);
 
         if (string.IsNullOrEmpty(status))
@@ -378,10 +378,9 @@ public class PassportConnection
     {
         Dictionary<string, string> dict = new Dictionary<string, string>();
 
-        int index;
         foreach (var kv in header.Split(','))
         {
-            index = kv.IndexOf('=');
+            int index = kv.IndexOf('=');
             if (index >= 0)
             {
                 // Keys and values are trimmed and URL-decoded, so " a = x%20y" gives "a" -> "x y".
@@ -407,9 +406,9 @@ public class PassportException : ApplicationException
         Authentication,
     }
 
-    public PassportException.Reason Why;
+    public Reason Why;
 
-    public PassportException(PassportException.Reason reason, string msg)
+    public PassportException(Reason reason, string msg)
         : base(msg)
     {
         Why = reason;
