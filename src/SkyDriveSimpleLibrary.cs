@@ -140,7 +140,7 @@ public class PassportConnection
     }
 
     /// <summary>
-    /// Sends a HTTP POST request to the specified URL, and return a HttpWebResponse object. THe authentication procedure will follow any HTTP redirects, and will take take care of setting appropriate cookies. THe calling routine must close the returned stream when done.
+    /// Sends a HTTP POST request to the specified URL, and return a HttpWebResponse object. The authentication procedure will follow any HTTP redirects, and will take care of setting appropriate cookies. The calling routine must close the returned stream when done.
     /// </summary>
     /// <param name="url"></param>
     /// <param name="soapAction"></param>
