@@ -234,6 +234,7 @@ public class PassportConnection
             // before the original request is sent again.
             if (CheckPassportAuthentication(resp))
             {
+                resp.Close();
                 string passportLoginUrl = GetPassportLoginUrl();
                 string passportToken = GetPassportToken(passportLoginUrl);
 
@@ -248,14 +249,13 @@ public class PassportConnection
 
             return resp;
         }
-        catch (WebException ex)
+        catch (WebException ex) when (ex.Response != null)
         {
             Trace.WriteLine(string.Format("WebException: {0}", ex.Message));
 
             // Invalid servers can return invalid responses - make sure we return the response they sent back to us, since it might have information.
-            StreamReader reader = new StreamReader(ex.Response.GetResponseStream(), true);
-            Trace.WriteLine(reader.ReadToEnd());
-            reader.Close();
+            // Its body is left unread so that the caller can still read it. A failure with no
+            // response at all, such as a refused connection, is not caught.
 
             // The error response is returned as a normal result, so callers must check StatusCode
             // themselves.
@@ -301,6 +301,7 @@ public class PassportConnection
 
         var resp = SendRequest(req);
         var kvs = resp.Headers["PassportURLs"];
+        resp.Close();
 
         if (string.IsNullOrEmpty(kvs))
             throw new PassportException(PassportException.Reason.Protocol, "Expected header PassportURLs in GetPassportLoginUrl");
@@ -341,13 +342,17 @@ public class PassportConnection
             resp = (HttpWebResponse)ex.Response;
             // Only a 401 becomes an authentication PassportException. Any other failure rethrows
             // the original WebException.
-            if (resp.StatusCode == HttpStatusCode.Unauthorized)
+            if (resp != null && resp.StatusCode == HttpStatusCode.Unauthorized)
+            {
+                resp.Close();
                 throw new PassportException(PassportException.Reason.Authentication, "Authentication did not succeed in GetPassportToken. Wrong user name or password.");
+            }
             else
                 throw;
         }
 
         string ainfo = resp.Headers["Authentication-Info"];
+        resp.Close();
         if (string.IsNullOrEmpty(ainfo))
             throw new PassportException(PassportException.Reason.Protocol, "Expected header Authentication-Info in GetPassportToken");
 

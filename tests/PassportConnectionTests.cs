@@ -73,6 +73,33 @@ public class PassportConnectionTests : IDisposable
         var resp = connection.SendRequest(_StandIn.BaseUrl + "login2.srf");
 
         Assert.Equal(HttpStatusCode.Unauthorized, resp.StatusCode);
+        Assert.Equal("", PassportConnection.GetResponseData(resp));
+    }
+
+    [Fact]
+    public void UnreachableServersRaiseTheirWebException()
+    {
+        var connection = Connect(Password, _StandIn.BaseUrl + "rdr/pprdr.asp");
+        Assert.Throws<WebException>(() => connection.SendRequest(string.Format("http://127.0.0.1:{0}/docs/", FreePort())));
+
+        // A nexus that names a login server that no one listens on.
+        var nexusUrl = string.Format("http://127.0.0.1:{0}/", FreePort());
+        var nexus = new HttpListener();
+        nexus.Prefixes.Add(nexusUrl);
+        nexus.Start();
+        nexus.GetContextAsync().ContinueWith(context =>
+        {
+            context.Result.Response.AddHeader("PassportURLs", string.Format("DALogin=http://127.0.0.1:{0}/login", FreePort()));
+            context.Result.Response.Close();
+        });
+        try
+        {
+            Assert.Throws<WebException>(() => Connect(Password, nexusUrl).SendRequest(_StandIn.BaseUrl + "docs/"));
+        }
+        finally
+        {
+            nexus.Close();
+        }
     }
 
     [Theory]
